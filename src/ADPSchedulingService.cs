@@ -8,6 +8,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.ServiceProcess;
 using System.Threading;
 using System.Xml.Serialization;
@@ -39,6 +40,7 @@ namespace ADPhotosSchedulingService
         private readonly BackgroundWorker _bgWorkerExportMultiple = new BackgroundWorker();
         private Timer _timer;
         private Schedule _runSchedule;
+        private DateTime _loadedWriteTime;
         private IContainer components;
 
         public ADPSchedulingService()
@@ -114,6 +116,7 @@ namespace ADPhotosSchedulingService
                 // File does not exist
                 return;
             }
+            _loadedWriteTime = File.GetLastWriteTimeUtc(CommonLib.ScheduleXmlFilePath);
             try
             {
                 _schedulesList.Clear();
@@ -129,6 +132,7 @@ namespace ADPhotosSchedulingService
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void SaveSchedulesToXml()
         {
             try
@@ -187,7 +191,7 @@ namespace ADPhotosSchedulingService
 
             // Ties on NextRunDate go to the earlier entry in file order, because OrderBy is a
             // stable sort. Only that one schedule runs per timer firing.
-            _runSchedule = _schedulesList.OrderBy(p => p.NextRunDate).FirstOrDefault();
+            _runSchedule = _schedulesList.Where(p => p.TriggerType != TriggerType.Once || p.LastRunDate < p.NextRunDate).OrderBy(p => p.NextRunDate).FirstOrDefault();
             if (_runSchedule != null)
             {
                 DateTime now = DateTime.Now;
@@ -221,9 +225,13 @@ namespace ADPhotosSchedulingService
                 // Each trigger advances from the previous NextRunDate, not from now. After
                 // downtime the schedule catches up one period per run, and each overdue run fires
                 // immediately. Example: a daily 09:00 schedule that is three days late runs three
-                // times back to back. Once has no case here, so its date stays unchanged.
+                // times back to back. A Once schedule that has run keeps NextRunDate equal to
+                // LastRunDate, which leaves it out of ResetTimerForSchedules.
                 switch (_runSchedule.TriggerType)
                 {
+                    case TriggerType.Once:
+                        _runSchedule.NextRunDate = _runSchedule.LastRunDate;
+                        break;
                     case TriggerType.Daily:
                         _runSchedule.NextRunDate = _runSchedule.NextRunDate.AddDays(1);
                         break;
@@ -286,17 +294,19 @@ namespace ADPhotosSchedulingService
             catch (Exception e)
             {
                 Logger.WriteToEventLog(e);
-                // On failure the message is saved and the timer is disposed. However,
-                // SaveSchedulesToXml has already armed a new timer, and the old reference is the
-                // one disposed.
+                // On failure the message is saved, and SaveSchedulesToXml arms the next timer.
                 _runSchedule.LastMessage = e.Message;
                 SaveSchedulesToXml();
-                _timer.Dispose();
             }
         }
 
+        // One write can raise Changed many times, on several threads and after the handler is
+        // reattached, and under Mono each read raises it too, so the file as last loaded is skipped.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void watcher_Changed(object sender, FileSystemEventArgs e)
         {
+            if (File.GetLastWriteTimeUtc(CommonLib.ScheduleXmlFilePath) == _loadedWriteTime)
+                return;
             RetrieveSchedulesFromXml();
             ResetTimerForSchedules();
         }
@@ -415,12 +425,6 @@ namespace ADPhotosSchedulingService
             finally
             {
                 SaveSchedulesToXml();
-                // Once schedules, or a missing current schedule, stop the timer after the run.
-                // Recurring schedules keep the timer that SaveSchedulesToXml armed.
-                if (_runSchedule == null || _runSchedule.TriggerType == TriggerType.Once)
-                {
-                    _timer.Dispose();
-                }
             }
         }
 
@@ -477,10 +481,6 @@ namespace ADPhotosSchedulingService
             finally
             {
                 SaveSchedulesToXml();
-                if (_runSchedule == null || _runSchedule.TriggerType == TriggerType.Once)
-                {
-                    _timer.Dispose();
-                }
             }
         }
 
