@@ -216,6 +216,9 @@ namespace ADPhotosSchedulingService
         {
             try
             {
+                // The run that armed this timer may still be finishing in its worker.
+                while (_bgWorkerImportMultiple.IsBusy || _bgWorkerExportMultiple.IsBusy)
+                    Thread.Sleep(100);
                 if (!Utilities.IsFullVersion)
                 {
                     Utilities.IsFullVersion = Utilities.ValidateLicenseOffline();

@@ -20,22 +20,14 @@ namespace ADPhotos.Tests
         private static readonly XmlSerializer Serializer = new XmlSerializer(typeof(List<Schedule>));
         private static ADPSchedulingService _service;
 
-        /// <summary>
-        /// A new configuration folder. The service of an earlier test stops watching first, since it would
-        /// otherwise load the new folder's schedules, the folder path being static.
-        /// </summary>
+        // The folder path is static, so the service of the test before stops watching its folder first.
         public static string NewConfigurationFolder()
         {
             if (_service != null)
-            {
-                var watcher = (FileSystemWatcher)typeof(ADPSchedulingService)
-                    .GetField("_watcher", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_service);
-                watcher.EnableRaisingEvents = false;
-                Thread.Sleep(500);
-            }
-            CommonLib.ConfigurationFolderPath = Path.Combine(Path.GetTempPath(), "adphotos-" + Guid.NewGuid());
-            Directory.CreateDirectory(CommonLib.ConfigurationFolderPath);
-            return CommonLib.ConfigurationFolderPath;
+                ((FileSystemWatcher)typeof(ADPSchedulingService).GetField("_watcher", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .GetValue(_service)).EnableRaisingEvents = false;
+            Thread.Sleep(500);
+            return CommonLib.ConfigurationFolderPath = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "adphotos-" + Guid.NewGuid())).FullName;
         }
 
         public static void Save(List<Schedule> schedules)
@@ -65,12 +57,11 @@ namespace ADPhotos.Tests
                             return schedules;
                     }
                 }
-                catch (InvalidOperationException)
+                catch (InvalidOperationException) // read while the service was writing
                 {
-                    // read while the service was writing
                 }
             }
-            throw new TimeoutException("The schedules did not reach the expected state.");
+            throw new TimeoutException();
         }
     }
 }

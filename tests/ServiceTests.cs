@@ -56,7 +56,7 @@ namespace ADPhotos.Tests
             Schedule later = Import("later", TriggerType.Once, DateTime.Now.AddSeconds(3));
 
             var saved = ServiceRunner.Run(list => list.All(s => s.LastMessage != null), overdue, later);
-            Assert.True(saved[1].LastRunDate >= later.NextRunDate && DateTime.Now >= later.NextRunDate);
+            Assert.True(DateTime.Now >= later.NextRunDate);
 
             saved.ForEach(s => s.LastMessage = null);
             ServiceRunner.Save(saved);

@@ -11,9 +11,7 @@ namespace ADPhotos.Common.ActiveDirectory
 {
     public static class ADUtilities
     {
-        /// <summary>
-        /// Connects to the domain server, "host" or "host:port", and binds with the credentials as given.
-        /// </summary>
+        // domainServer is "host" or "host:port".
         private static void Connect(LdapConnection connection, string userName, string password, string domainServer)
         {
             string[] hostPort = domainServer.Split(':');
@@ -48,9 +46,6 @@ namespace ADPhotos.Common.ActiveDirectory
             }
         }
 
-        /// <summary>
-        /// Exports the photo of every object of the class, named by the values of propToExport joined by "_".
-        /// </summary>
         public static string SavePhotosForWizard(string userName, string password, string domainServer, string domain,
             string[] propToExport, ObjectClass objectClass, PhotoProperty photoProperty, string fileType,
             BackgroundWorker worker, string folderPath, out int processedCount, out int exportedPhotosCount,
@@ -64,13 +59,12 @@ namespace ADPhotos.Common.ActiveDirectory
                     Connect(connection, userName, password, domainServer);
                     LdapSearchResults results = Search(connection, domain, "(objectClass=" + objectClass.ToString().ToLower() + ")",
                         propToExport.Concat(new[] { photoProperty.ToString() }).ToArray());
-                    var objects = new List<KeyValuePair<string, Func<byte[]>>>();
+                    var objects = new List<Tuple<string, Func<byte[]>>>();
                     while (results.hasMore())
                     {
                         LdapEntry entry = results.next();
                         LdapAttribute photo = entry.getAttribute(photoProperty.ToString());
-                        objects.Add(new KeyValuePair<string, Func<byte[]>>(
-                            string.Join("_", propToExport.Select(p => entry.getAttribute(p)?.StringValue)),
+                        objects.Add(Tuple.Create<string, Func<byte[]>>(string.Join("_", propToExport.Select(p => entry.getAttribute(p)?.StringValue)),
                             () => photo == null ? null : Array.ConvertAll(photo.ByteValue, b => (byte)b)));
                     }
                     return objects;

@@ -9,9 +9,7 @@ namespace ADPhotos.Common.Configuration
         public int ImageQuality { get; set; } = 90;
         public EmailSettings EmailSettings { get; set; } = new EmailSettings();
 
-        /// <summary>
-        /// Settings.xml of the configuration folder, or the defaults when it is missing.
-        /// </summary>
+        // The defaults when Settings.xml is missing.
         public static AppSettings Load()
         {
             string path = Path.Combine(CommonLib.ConfigurationFolderPath, "Settings.xml");

@@ -62,10 +62,10 @@ namespace ADPhotos.Common.Imaging
         }
 
         /// <summary>
-        /// Writes each listed object's photo to folderPath as name.fileType, encoded in that format, and logs it;
-        /// a null photo counts as without photo. A failure to list the objects comes back as the message.
+        /// Writes the photo of each listed name to folderPath as name.fileType and logs it; a null photo counts
+        /// as without photo. A failure to list the objects comes back as the message.
         /// </summary>
-        internal static string ExportPhotos(Func<List<KeyValuePair<string, Func<byte[]>>>> listObjects, string fileType,
+        internal static string ExportPhotos(Func<List<Tuple<string, Func<byte[]>>>> listObjects, string fileType,
             BackgroundWorker worker, string folderPath, out int processedCount, out int exportedPhotosCount,
             out int objWithoutPhotosCount, out int errorsCount, Logs logs)
         {
@@ -74,15 +74,15 @@ namespace ADPhotos.Common.Imaging
             {
                 var format = (PhotoFormat)Enum.Parse(typeof(PhotoFormat), fileType, true);
                 int quality = AppSettings.Load().ImageQuality;
-                List<KeyValuePair<string, Func<byte[]>>> objects = listObjects();
-                foreach (KeyValuePair<string, Func<byte[]>> obj in objects)
+                List<Tuple<string, Func<byte[]>>> objects = listObjects();
+                foreach (Tuple<string, Func<byte[]>> obj in objects)
                 {
                     processedCount++;
-                    var logEntry = new LogEntry(obj.Key, LogEntryStatus.NoStatus);
+                    var logEntry = new LogEntry(obj.Item1, LogEntryStatus.NoStatus);
                     logs.Add(logEntry);
                     try
                     {
-                        byte[] photo = obj.Value();
+                        byte[] photo = obj.Item2();
                         if (photo == null)
                         {
                             logEntry.Status = LogEntryStatus.NoPhoto;
@@ -92,7 +92,7 @@ namespace ADPhotos.Common.Imaging
                         {
                             using (Image image = Image.FromStream(new MemoryStream(photo)))
                             {
-                                File.WriteAllBytes(Path.Combine(folderPath, obj.Key + "." + fileType), image.GetImageBytes(format, quality));
+                                File.WriteAllBytes(Path.Combine(folderPath, obj.Item1 + "." + fileType), image.GetImageBytes(format, quality));
                             }
                             logEntry.Status = LogEntryStatus.Exported;
                             exportedPhotosCount++;

@@ -11,10 +11,7 @@ namespace ADPhotos.Common.Logging
 {
     public static class LogFileExporter
     {
-        /// <summary>
-        /// Writes the log as CSV lines (name,status,error) to the schedule's file and mails it, with each
-        /// %NAME% of the subject and body replaced by that variable's value.
-        /// </summary>
+        // Each %NAME% of the mail's subject and body is replaced by that variable's value.
         public static void ExportLogFile(ActionType actionType, Logs logs, LogFileSettings logFileSettings,
             EmailSettings emailSettings, NameValueCollection variables)
         {

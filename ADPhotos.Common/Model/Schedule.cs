@@ -30,7 +30,7 @@ namespace ADPhotos.Common.Model
         public string ExportFolderPath { get; set; }
         public LogFileSettings LogFileSettings { get; set; }
 
-        /// <summary>Imports the "account,photo file" lines of the schedule's CSV file.</summary>
+        // Each line is "account,photo file".
         public static void ImportFromCsv(Schedule schedule, BackgroundWorker worker)
         {
             Import(schedule, worker, File.ReadAllLines(schedule.FilePathToImport)
@@ -39,7 +39,7 @@ namespace ADPhotos.Common.Model
                 .ToList());
         }
 
-        /// <summary>Imports the first two columns of each row of the first sheet of an .xls or .xlsx file.</summary>
+        // The first two columns of each row of the first sheet.
         public static void ImportFromExcel(Schedule schedule, BackgroundWorker worker)
         {
             var rows = new List<string[]>();

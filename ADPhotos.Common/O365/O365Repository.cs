@@ -41,9 +41,6 @@ namespace ADPhotos.Common.O365
             }
         }
 
-        /// <summary>
-        /// Exports the photo of every user, named by the values of propToExport joined by "_".
-        /// </summary>
         public string SavePhotosToFileSystemForWizard(string[] propToExport, string fileType, BackgroundWorker worker,
             string folderPath, out int processedCount, out int exportedPhotosCount, out int objWithoutPhotosCount,
             out int errorsCount, Logs logs)
@@ -52,7 +49,7 @@ namespace ADPhotos.Common.O365
             {
                 var users = (object[])((Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(
                     Client.GetStringAsync(_serviceUrl + "/users").GetAwaiter().GetResult()))["value"];
-                return users.Cast<Dictionary<string, object>>().Select(user => new KeyValuePair<string, Func<byte[]>>(
+                return users.Cast<Dictionary<string, object>>().Select(user => Tuple.Create<string, Func<byte[]>>(
                     string.Join("_", propToExport.Select(p => user.TryGetValue(p, out object value) ? value : null)), () =>
                     {
                         using (HttpResponseMessage response = Client.GetAsync(PhotoUrl((string)user["userPrincipalName"])).GetAwaiter().GetResult())

@@ -9,23 +9,16 @@ namespace ADPhotos.Common.Security
         private static readonly byte[] Key = Convert.FromBase64String("sYfQyMHDZG9UroVkLyLR1hYWV6C9KfvElLdwGmKVpNY=");
         private static readonly byte[] IV = Convert.FromBase64String("e2wWfA1k9rEfpiAONZI3/g==");
 
-        public static string EncryptString(string text)
-        {
-            using (Aes aes = Aes.Create())
-            using (ICryptoTransform encryptor = aes.CreateEncryptor(Key, IV))
-            {
-                byte[] bytes = Encoding.UTF8.GetBytes(text);
-                return Convert.ToBase64String(encryptor.TransformFinalBlock(bytes, 0, bytes.Length));
-            }
-        }
+        public static string EncryptString(string text) => Convert.ToBase64String(Transform(Encoding.UTF8.GetBytes(text), true));
 
-        public static string DecryptString(string text)
+        public static string DecryptString(string text) => Encoding.UTF8.GetString(Transform(Convert.FromBase64String(text), false));
+
+        private static byte[] Transform(byte[] bytes, bool encrypt)
         {
             using (Aes aes = Aes.Create())
-            using (ICryptoTransform decryptor = aes.CreateDecryptor(Key, IV))
+            using (ICryptoTransform transform = encrypt ? aes.CreateEncryptor(Key, IV) : aes.CreateDecryptor(Key, IV))
             {
-                byte[] bytes = Convert.FromBase64String(text);
-                return Encoding.UTF8.GetString(decryptor.TransformFinalBlock(bytes, 0, bytes.Length));
+                return transform.TransformFinalBlock(bytes, 0, bytes.Length);
             }
         }
 
