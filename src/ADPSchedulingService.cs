@@ -64,7 +64,6 @@ namespace ADPhotosSchedulingService
 
             RetrieveSchedulesFromXml();
             StartFileWatcher();
-            ResetTimerForSchedules();
 
             _bgWorkerImportMultiple.WorkerReportsProgress = true;
             _bgWorkerExportMultiple.WorkerReportsProgress = true;
@@ -74,6 +73,7 @@ namespace ADPhotosSchedulingService
 
             _bgWorkerImportMultiple.RunWorkerCompleted += _bgWorkerImportMultiple_RunWorkerCompleted;
             _bgWorkerExportMultiple.RunWorkerCompleted += _bgWorkerExportMultiple_RunWorkerCompleted;
+            ResetTimerForSchedules();
         }
 
         protected override void OnStop()
@@ -145,11 +145,9 @@ namespace ADPhotosSchedulingService
                 // make sure service does no save passwords in plain text
                 foreach (Schedule schedule in _schedulesList)
                 {
-                    // A password that already passes the Base64 check is taken as encrypted and
-                    // left as it is. A plain password that happens to look like Base64 would also
-                    // be skipped.
+                    // A password that already decrypts is left as it is.
                     if (!String.IsNullOrWhiteSpace(schedule.Password) &&
-                        !SecurityUtils.IsBase64Encoded(schedule.Password))
+                        !SecurityUtils.IsEncrypted(schedule.Password))
                     {
                         schedule.Password = SecurityUtils.EncryptString(schedule.Password);
                     }
@@ -164,7 +162,7 @@ namespace ADPhotosSchedulingService
             }
             catch (Exception e)
             {
-                File.Create(AppDomain.CurrentDomain.BaseDirectory + "SaveToXml done" + DateTime.Now.Millisecond.ToString() + DateTime.Now.Millisecond.ToString() + ".txt");
+                File.Create(AppDomain.CurrentDomain.BaseDirectory + "SaveToXml done" + DateTime.Now.Millisecond.ToString() + DateTime.Now.Millisecond.ToString() + ".txt").Dispose();
                 Logger.Write(e);
                 Logger.WriteToEventLog(e);
             }
@@ -203,12 +201,13 @@ namespace ADPhotosSchedulingService
                 }
                 // decrypt
                 if (!string.IsNullOrEmpty(_runSchedule.Password) &&
-                     SecurityUtils.IsBase64Encoded(_runSchedule.Password)) // can be null
+                     SecurityUtils.IsEncrypted(_runSchedule.Password)) // can be null
                     _runSchedule.Password = SecurityUtils.DecryptString(_runSchedule.Password);
                 // A period of -1 ms is Timeout.Infinite, so the timer fires once only. Each run
                 // re-arms it through SaveSchedulesToXml, which calls this method again. A due time
-                // of now - now is TimeSpan.Zero, so an overdue schedule fires at once.
-                _timer = new Timer(TimerElapsed, null, runNow ? now - now : _runSchedule.NextRunDate - now, new TimeSpan(0, 0, 0, 0, -1));
+                // of now - now is TimeSpan.Zero, so an overdue schedule fires at once. The timer takes
+                // less than 50 days, so a later schedule is re-armed from TimerElapsed after 24 days.
+                _timer = new Timer(TimerElapsed, null, runNow ? now - now : _runSchedule.NextRunDate < now.AddDays(24) ? _runSchedule.NextRunDate - now : TimeSpan.FromDays(24), new TimeSpan(0, 0, 0, 0, -1));
             }
         }
 
@@ -216,6 +215,11 @@ namespace ADPhotosSchedulingService
         {
             try
             {
+                if (_runSchedule.NextRunDate > DateTime.Now)
+                {
+                    ResetTimerForSchedules();
+                    return;
+                }
                 // The run that armed this timer may still be finishing in its worker.
                 while (_bgWorkerImportMultiple.IsBusy || _bgWorkerExportMultiple.IsBusy)
                     Thread.Sleep(100);
@@ -271,8 +275,7 @@ namespace ADPhotosSchedulingService
                         {
                             // The file type is picked by a substring match, not by extension. Any
                             // path containing ".csv" anywhere goes to CSV import. A path matching
-                            // neither pattern does nothing and leaves the timer un-rearmed until
-                            // the file changes.
+                            // neither pattern is an error.
                             if (_runSchedule.FilePathToImport.ToLower().Contains(".csv"))
                             {
                                 Schedule.ImportFromCsv(_runSchedule, _bgWorkerImportMultiple);
@@ -280,6 +283,10 @@ namespace ADPhotosSchedulingService
                             else if (_runSchedule.FilePathToImport.ToLower().Contains(".xls") || _runSchedule.FilePathToImport.ToLower().Contains(".xlsx"))
                             {
                                 Schedule.ImportFromExcel(_runSchedule, _bgWorkerImportMultiple);
+                            }
+                            else
+                            {
+                                throw new ArgumentOutOfRangeException(_runSchedule.FilePathToImport);
                             }
                             break;
                         }

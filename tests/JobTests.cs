@@ -112,6 +112,8 @@ namespace ADPhotos.Tests
             exports[1].PropertiesToExport = "givenName;sn";
             exports[1].FileType = "png";
             exports[2].Password = "wrong";
+            exports[2].TriggerType = TriggerType.Once;
+            exports[2].NextRunDate = DateTime.Now.AddSeconds(3);
 
             var saved = ServiceRunner.Run(list => list.All(s => s.LastMessage != null), exports);
 
@@ -129,7 +131,8 @@ namespace ADPhotos.Tests
             Schedule import = Schedule(EnvironmentType.O365, ScheduleType.Import, WriteList("jsmith", "nobody"));
             import.Domain = "example.com";
             Schedule export = Schedule(EnvironmentType.O365, ScheduleType.Export);
-            export.NextRunDate = import.NextRunDate.AddSeconds(1);
+            export.NextRunDate = DateTime.Now.AddSeconds(3);
+            export.TriggerType = TriggerType.Once;
             export.PropertiesToExport = "displayName";
             export.FileType = "bmp";
 

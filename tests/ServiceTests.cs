@@ -31,7 +31,7 @@ namespace ADPhotos.Tests
                 Import("hours", TriggerType.EveryHours, now.AddHours(-1), 2),
                 Import("monthly", TriggerType.Monthly, now.AddDays(-3)),
             };
-            schedules[0].Password = "secret!";
+            schedules[0].Password = "Passw0rd";
 
             var saved = ServiceRunner.Run(list => list.All(s => s.LastMessage != null), schedules);
 
@@ -45,7 +45,7 @@ namespace ADPhotos.Tests
             Assert.Equal(schedules[2].NextRunDate.AddMinutes(30), saved[2].NextRunDate);
             Assert.Equal(schedules[3].NextRunDate.AddHours(2), saved[3].NextRunDate);
             Assert.Equal(CommonLib.CalculateNextDate(schedules[4].NextRunDate.Day).Date, saved[4].NextRunDate.Date);
-            Assert.Equal("secret!", SecurityUtils.DecryptString(saved[0].Password));
+            Assert.Equal("Passw0rd", SecurityUtils.DecryptString(saved[0].Password));
         }
 
         [Fact]
@@ -62,6 +62,9 @@ namespace ADPhotos.Tests
             ServiceRunner.Save(saved);
             Thread.Sleep(2000);
             Assert.All(ServiceRunner.WaitFor(list => true), s => Assert.Null(s.LastMessage));
+
+            ServiceRunner.NewConfigurationFolder();
+            ServiceRunner.Run(list => true, Import("far", TriggerType.Once, DateTime.Now.AddDays(60)));
         }
     }
 }

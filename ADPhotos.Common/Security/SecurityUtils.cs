@@ -22,6 +22,22 @@ namespace ADPhotos.Common.Security
             }
         }
 
+        // A plain password can be Base64 too.
+        public static bool IsEncrypted(string text)
+        {
+            if (!IsBase64Encoded(text))
+                return false;
+            try
+            {
+                DecryptString(text);
+                return true;
+            }
+            catch (Exception) // Mono throws ArgumentException for a length that is not whole blocks
+            {
+                return false;
+            }
+        }
+
         public static bool IsBase64Encoded(string text)
         {
             if (string.IsNullOrEmpty(text) || text.Length % 4 != 0)
