@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.ComponentModel;
-using System.Data;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -22,7 +20,6 @@ using ADPhotos.Common.Model;
 using ADPhotos.Common.O365;
 using ADPhotos.Common.O365.Sessions;
 using ADPhotos.Common.Security;
-using Config = System.Configuration.Configuration;
 
 namespace ADPhotosSchedulingService
 {
