@@ -200,15 +200,14 @@ namespace ADPhotosSchedulingService
                 if (!string.IsNullOrEmpty(_runSchedule.Password) &&
                      SecurityUtils.IsEncrypted(_runSchedule.Password)) // can be null
                     _runSchedule.Password = SecurityUtils.DecryptString(_runSchedule.Password);
-                // A period of -1 ms is Timeout.Infinite, so the timer fires once only. Each run
-                // re-arms it through SaveSchedulesToXml, which calls this method again. A due time
-                // of now - now is TimeSpan.Zero, so an overdue schedule fires at once. The timer takes
-                // less than 50 days, so a later schedule is re-armed from TimerElapsed after 24 days.
-                _timer = new Timer(TimerElapsed, null, runNow ? now - now : _runSchedule.NextRunDate < now.AddDays(24) ? _runSchedule.NextRunDate - now : TimeSpan.FromDays(24), new TimeSpan(0, 0, 0, 0, -1));
+                // The timer fires once only. Each run re-arms it through SaveSchedulesToXml, which
+                // calls this method again. The timer takes less than 50 days, so a later schedule
+                // is re-armed from TimerElapsed after 24 days.
+                _timer = new Timer(TimerElapsed, null, runNow ? TimeSpan.Zero : _runSchedule.NextRunDate < now.AddDays(24) ? _runSchedule.NextRunDate - now : TimeSpan.FromDays(24), Timeout.InfiniteTimeSpan);
             }
         }
 
-        private void TimerElapsed(object e)
+        private void TimerElapsed(object state)
         {
             try
             {
