@@ -45,7 +45,7 @@ namespace ADPhotosSchedulingService
             InitializeComponent();
             string logPath = "Trace.log";
 
-            //Create the DB and a Logs folder in the current executing directory
+            // Trace.log goes in the Errors folder of the executing directory
             string codebase = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             if (codebase != null)
             {
