@@ -371,18 +371,15 @@ namespace ADPhotosSchedulingService
                         }
                         using (resizedImage)
                         {
-                            using (Image m = resizedImage)
+                            byte[] newBytes = resizedImage.GetImageBytes(PhotoFormat.Jpg, _appSettings.ImageQuality);
+                            switch (envType)
                             {
-                                byte[] newBytes = m.GetImageBytes(PhotoFormat.Jpg, _appSettings.ImageQuality);
-                                switch (envType)
-                                {
-                                    case EnvironmentType.AD:
-                                        ADUtilities.SetPhoto(username, password, domainServer, domain, userName, objectClass, photoProperty, newBytes);
-                                        break;
-                                    case EnvironmentType.O365:
-                                        o365Rep?.SetPhoto(userName, newBytes);
-                                        break;
-                                }
+                                case EnvironmentType.AD:
+                                    ADUtilities.SetPhoto(username, password, domainServer, domain, userName, objectClass, photoProperty, newBytes);
+                                    break;
+                                case EnvironmentType.O365:
+                                    o365Rep?.SetPhoto(userName, newBytes);
+                                    break;
                             }
                         }
                     }
