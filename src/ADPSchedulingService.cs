@@ -322,7 +322,7 @@ namespace ADPhotosSchedulingService
             // The argument array is positional. Index 7 is not read here, and index 8 is the
             // environment type. The order must match what the Schedule import methods pass in.
             object[] param = (object[])e.Argument;
-            string username = (string)param[0];
+            string userName = (string)param[0];
             string password = (string)param[1];
             string domainServer = (string)param[2];
             string domain = (string)param[3];
@@ -352,10 +352,10 @@ namespace ADPhotosSchedulingService
             Image resizedImage = null;
             foreach (string[] pair in filesListToImport)
             {
-                string userName = pair[0];
+                string account = pair[0];
                 string photoFilePath = pair[1];
 
-                var logEntry = new LogEntry(userName, LogEntryStatus.NoStatus);
+                var logEntry = new LogEntry(account, LogEntryStatus.NoStatus);
                 logs.Add(logEntry);
 
                 try
@@ -375,10 +375,10 @@ namespace ADPhotosSchedulingService
                             switch (envType)
                             {
                                 case EnvironmentType.AD:
-                                    ADUtilities.SetPhoto(username, password, domainServer, domain, userName, objectClass, photoProperty, newBytes);
+                                    ADUtilities.SetPhoto(userName, password, domainServer, domain, account, objectClass, photoProperty, newBytes);
                                     break;
                                 case EnvironmentType.O365:
-                                    o365Rep?.SetPhoto(userName, newBytes);
+                                    o365Rep?.SetPhoto(account, newBytes);
                                     break;
                             }
                         }
