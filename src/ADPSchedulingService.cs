@@ -138,7 +138,6 @@ namespace ADPhotosSchedulingService
                 // that write would raise Changed and cause a second reload and re-arm while the
                 // save is still in progress.
                 _watcher.Changed -= watcher_Changed;
-                var encryptedSchedules = new List<Schedule>();
                 // make sure service does no save passwords in plain text
                 foreach (Schedule schedule in _schedulesList)
                 {
@@ -148,9 +147,7 @@ namespace ADPhotosSchedulingService
                     {
                         schedule.Password = SecurityUtils.EncryptString(schedule.Password);
                     }
-                    encryptedSchedules.Add(schedule);
                 }
-                _schedulesList = encryptedSchedules;
                 using (FileStream fs = Utilities.ScheduleWriteFileStream)
                 {
                     var serializer = new XmlSerializer(_schedulesList.GetType());
